@@ -55,3 +55,11 @@ internal sealed class MirrorRowState
 internal sealed record MirrorJob(MirrorRowState State, string Source, string Destination);
 
 internal sealed record CloudLocation(string Provider, string Path);
+
+internal enum MirrorRowStatus
+{
+    Idle,
+    Starting,
+    Active,
+    Error
+}
