@@ -12,7 +12,7 @@ namespace FolderMirror.Tests;
 
 public sealed class MainFormTests : IDisposable
 {
-    private static readonly string SecondPack = AppDomain.CurrentDomain.BaseDirectory + "Languages/XX.lng";
+    private static readonly string SecondPack = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Languages", "XX.lng");
     private readonly string temp = Directory.CreateDirectory(Path.GetTempPath() + Guid.NewGuid()).FullName;
 
     // ApplicationData follows XDG_CONFIG_HOME under Mono, so each test has settings of its own.
