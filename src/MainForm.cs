@@ -302,8 +302,6 @@ internal sealed class MainForm : Form
     private void StartJob(MirrorJob job)
     {
         var state = job.State;
-        state.ActiveSource = job.Source;
-        state.ActiveDestination = job.Destination;
         state.MirrorNumber = rows.IndexOf(state) + 1;
         state.HadRuntimeError = false;
         if (!Directory.Exists(job.Source))
@@ -333,6 +331,8 @@ internal sealed class MainForm : Form
         };
         process.EnableRaisingEvents = true;
         state.RunningProcess = process;
+        state.ActiveSource = job.Source;
+        state.ActiveDestination = job.Destination;
         state.SpinnerTickHandler = (_, _) =>
         {
             state.SpinnerFrame = (state.SpinnerFrame + 1) % SpinnerFrames.Length;
