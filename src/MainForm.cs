@@ -61,7 +61,7 @@ internal sealed class MainForm : Form
         };
         languageBox.SelectedIndexChanged += (_, _) =>
         {
-            if (languageBox.SelectedItem is not FolderMirrorLanguagePack pack)
+            if (languageBox.SelectedItem is not FolderMirrorLanguagePack pack || pack.Code == localization.CurrentLanguageCode)
                 return;
 
             localization.SetLanguage(pack.Code);
@@ -76,6 +76,7 @@ internal sealed class MainForm : Form
         foreach (var pair in settings.Mirrors)
             AddRow(pair);
         AddRow(null);
+        ApplyLanguage();
 
         Shown += (_, _) =>
         {
@@ -187,7 +188,6 @@ internal sealed class MainForm : Form
         rowsPanel.Controls.Add(row);
         // Top-docked rows stack in reverse order, so each new one goes to the bottom.
         row.BringToFront();
-        ApplyLanguage();
     }
 
     private void RowEdited(MirrorRowState state)
@@ -202,7 +202,10 @@ internal sealed class MainForm : Form
         }
 
         if (!empty && state == rows[^1])
+        {
             AddRow(null);
+            ApplyLanguage();
+        }
 
         if (mirroring)
         {
